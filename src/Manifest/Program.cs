@@ -1,0 +1,285 @@
+using System;
+using System.ServiceProcess;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Diagnostics;
+using System.IO.Compression;
+using Library;
+
+namespace Manifest
+{
+    class Program
+    {
+        static ChannelManagerHelper G;
+
+        static string list;
+        static string web;
+        static string source;
+
+        static string path;
+
+        static Dictionary<string, string> uninstall;
+        
+        public static string[] directives = { "#UNKNOWN", "#SECTION", "#GET", "#IF", "#ENDIF", "#EXISTS", "#EXEC", "#NEXISTS", "#EOF" };
+        public enum Directives
+        {
+            Unknown = 0,
+            Section,
+            Get,
+            If,
+            Endif,
+            Exists,
+            Nexists,
+            EOF
+        }
+
+        public static List<string> zips = new List<string>();
+
+        static string legalDirectivechars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+        static string section = "";
+        static bool currentState = true;
+
+        static Stack<Boolean> ifblock;
+
+        static void Main(string[] args)
+        {
+            path = ChannelManagerHelper.getExecutablePath();
+            G = new ChannelManagerHelper("Manifest", "manifest.log", ChannelManagerHelper.getExecutablePath());
+            ifblock = new Stack<Boolean>();
+            uninstall = new Dictionary<string, string>();
+
+            // Process command line args
+            for(int x = 0; x < args.Length; x++)
+            {
+                string[] parm = args[x].Split(new char[] { '=' });
+                if(parm.Length == 2)
+                {
+                    switch(parm[0].ToLower())
+                    {
+                        case "list":
+                            list = parm[1];
+                            break;
+                        case "web":
+                            web = parm[1];
+                            if (!web.ToLower().StartsWith("http://") && !web.ToLower().StartsWith("https://")) web = "http://" + web;
+                            break;
+                        case "source":
+                            source = parm[1];
+                            break;
+                        case "path":
+                            path = parm[1];
+                            if (!path.EndsWith("\\")) path += "\\";
+                            G.filepath = path;
+                            break;
+                        default:
+                            break;
+                    }
+                }
+            }
+            
+            // Check paths are in place
+            if (!Directory.Exists(path + "backup"))
+                Directory.CreateDirectory(path + "backup");
+            if (!Directory.Exists(path + "temp"))
+                Directory.CreateDirectory(path + "temp");
+
+            // Check Manifest File
+            if (!File.Exists(list))
+            {
+                G.WriteLog("list file [" + list + "] does not exist", -100);
+                return;
+            }
+
+            // Process Manifest File
+            G.WriteLog("Opening manifest file " + list);
+            StreamReader sr = null;
+            try
+            {
+                sr = new StreamReader(File.Open(list, FileMode.Open));
+            }
+            catch (Exception e)
+            {
+                G.WriteLog("Error opening manifest file " +e.Message, -101);
+                return;
+            }
+
+            while (sr.Peek() >= 0)
+            {
+                // read files
+                getFile(sr.ReadLine());
+            }
+            sr.Close();
+        }
+
+        public static void getFile(string parameter)
+        {
+            // file parameters
+            string version = "";
+            string file = "";
+            DateTime mindate = new DateTime(1970, 1, 1);
+            string folder = ".\\";
+            string storage = "";
+            bool service = false;
+            long size = 0;
+            // process parameters
+            string[] parms = parameter.Split(new char[] { '|' });
+            foreach(string parm in parms)
+            {
+                string[] parmdata = parm.Split(new char[] { '=' });
+                switch (parmdata[0])
+                {
+                    case "version":
+                        if(parmdata.Length == 2)
+                            version = parmdata[1];
+                        break;
+                    case "file":
+                        if (parmdata.Length == 2)
+                            file = parmdata[1];
+                        break;
+                    case "min-date":
+                        if (parmdata.Length == 2)
+                            if(!DateTime.TryParse(parmdata[1], out mindate))
+                                G.WriteLog("Cannot parse date " + parmdata[1], -4);
+                        break;
+                    case "folder":
+                        if (parmdata.Length == 2)
+                            folder = parmdata[1];
+                        break;
+                    case "storage":
+                        if (parmdata.Length == 2)
+                            storage = parmdata[1];
+                        break;
+                    case "size":
+                        if (parmdata.Length == 2)
+                            if (!long.TryParse(parmdata[1], out size))
+                                G.WriteLog("Cannot parse number " + parmdata[1], -5);
+                        break;
+                    case "service":
+                        if (parmdata.Length == 2)
+                            if (parmdata[1].ToLower() == "true" || parmdata[1].ToLower() == "yes")
+                                service = true;
+                        break;
+                    default:
+                        break;
+                }
+            }
+            G.WriteLog("==========================================");
+            G.WriteLog("File to check ->" + file);
+            
+            bool replace = false;
+            
+            bool exists = false;
+            if (!folder.EndsWith("\\")) folder += "\\";
+            string fp = folder + file;
+            if (File.Exists(fp))
+            {
+                exists = true;
+                if(version != "")
+                {
+                    G.WriteLog("store version: " + version + " current version: " + FileVersionInfo.GetVersionInfo(fp).FileVersion);
+                    if( FileVersionInfo.GetVersionInfo(fp).FileVersion != version)
+                        replace = true;
+                }
+                else if(mindate != DateTime.Parse("1970-01-01"))
+                {
+                    FileInfo fi = new FileInfo(fp);
+                    G.WriteLog("store date: " + mindate.ToShortDateString() + " current date: " + File.GetCreationTime(fp).ToShortDateString());
+                    if (mindate > File.GetCreationTime(fp))
+                        replace = true;
+                }
+                else if(size != 0)
+                {
+                    FileInfo fi = new FileInfo(fp);
+                    G.WriteLog("Store size: " + size.ToString() + " Current size: " + fi.Length.ToString());
+                    if (fi.Length != size)
+                        replace = true;
+                }
+            }
+            else
+            {
+                exists = false;
+                replace = true;
+            }
+
+            if (exists && replace) // move file to backup
+            {
+                if (!Directory.Exists(".\\backup"))
+                    Directory.CreateDirectory(".\\backup");
+                if (File.Exists(".\\backup\\" + file))
+                    File.Delete(".\\backup\\" + file);
+                File.Move(fp, ".\\backup\\" + file);
+                uninstall.Add(file, fp);
+            }
+            
+            if (replace)
+            {
+                // stop service if required
+                G.WriteLog("File will be replaced/inserted");
+
+                if(service)
+                    G.ServiceControl(file, false);
+                
+                // does the source file come from a zip
+                if (source.ToLower().IndexOf(".zip") != -1)
+                {
+                    // make sure we have the zip file
+                    if (!File.Exists(path + storage) && !zips.Contains(storage.ToLower()))
+                    {
+                        WebClient webget = new WebClient();
+                        if (!web.EndsWith("/")) web += "/";
+                        webget.DownloadFile(web + storage, path + storage);
+                    }
+                    zips.Add(storage.ToLower());
+
+                    ZipStorer zf = ZipStorer.Open(source + storage, FileAccess.Read);
+                    List<ZipStorer.ZipFileEntry> zfd = zf.ReadCentralDir();
+                    foreach (ZipStorer.ZipFileEntry entry in zfd)
+                    {
+                        if (Path.GetFileName(entry.FilenameInZip) == file)
+                        {
+                            zf.ExtractFile(entry, fp);
+                            break;
+                        }
+                    }
+                    zf.Close();
+                }
+                else
+                {
+                    // source is on lan
+                    if (!File.Exists(source + storage))
+                    {
+                        // source is on the web
+                        G.WriteLog("Downloading " + storage);
+                        WebClient webget = new WebClient();
+                        if (!web.EndsWith("/")) web += "/";
+                        try
+                        {
+                            webget.DownloadFile(web + storage, folder + storage);
+                        }
+                        catch(Exception e)
+                        {
+                            G.WriteLog("Error downloading file from web..." + e.Message);
+                            return;
+                        }
+                    }
+                    else
+                    {
+                        FileInfo fi = new FileInfo(source + storage);
+                        File.Copy(source + storage, fp, true);
+                    }
+                }
+                // restart service if required
+                if (service)
+                {
+                    G.WriteLog("Starting Service");
+                    G.ServiceControl(file, true);
+                }
+            }
+            else
+            {
+                G.WriteLog("File not replaced");
+            }
+        }
+    }
+}
