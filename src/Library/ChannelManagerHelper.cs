@@ -181,7 +181,7 @@ namespace Library
             int i;
 
             path = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            i = path.LastIndexOf('\\');
+            i = path.LastIndexOf(Path.DirectorySeparatorChar);
 
             // The result has no trailing backslash: "C:\app\x.exe" gives "C:\app".
             return path.Substring(0, i);
