@@ -221,7 +221,7 @@ namespace Manifest
                     G.ServiceControl(file, false);
                 
                 // does the source file come from a zip
-                if (source.ToLower().IndexOf(".zip") != -1)
+                if (storage.ToLower().IndexOf(".zip") != -1)
                 {
                     // make sure we have the zip file
                     if (!File.Exists(path + storage) && !zips.Contains(storage.ToLower()))
@@ -232,7 +232,7 @@ namespace Manifest
                     }
                     zips.Add(storage.ToLower());
 
-                    ZipStorer zf = ZipStorer.Open(source + storage, FileAccess.Read);
+                    ZipStorer zf = ZipStorer.Open(path + storage, FileAccess.Read);
                     List<ZipStorer.ZipFileEntry> zfd = zf.ReadCentralDir();
                     foreach (ZipStorer.ZipFileEntry entry in zfd)
                     {
@@ -255,7 +255,7 @@ namespace Manifest
                         if (!web.EndsWith("/")) web += "/";
                         try
                         {
-                            webget.DownloadFile(web + storage, folder + storage);
+                            webget.DownloadFile(web + storage, fp);
                         }
                         catch(Exception e)
                         {
