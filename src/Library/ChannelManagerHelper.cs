@@ -128,6 +128,7 @@ namespace Library
                     }
                     catch
                     {
+                        oMsg.Attachments.Dispose();
                         t = DateTime.Now;
                         t = t.AddHours(-11);
                         setConfigValue("LastError", t.ToString("dd-MMM-yyyy HH:mm:ss"));
