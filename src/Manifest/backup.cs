@@ -258,7 +258,7 @@ namespace Manifest
                 i++;
                 // When the scan reaches the end of data before the closing parenthesis balances,
                 // the rest of the list is treated as #EOF.
-                if (i == data.Length)
+                if (i == data.Length && nested != -1)
                 {
                     G.WriteLog("Command " + command + " parameter is not completed properly ");
                     return new Command("#EOF", "");
