@@ -23,6 +23,8 @@ namespace Library
             Source = source;
             logFileName = logfilename;
             filepath = Filepath;
+            if (!filepath.EndsWith(@"\"))
+                filepath += @"\";
         }
 
         public string getVersion()
@@ -83,7 +85,7 @@ namespace Library
                     if (getSiteData(SiteData))
                     {
                         oMsg = new MailMessage();
-                        oMsg.From = new MailAddress((string)SiteData["site email"]);
+                        oMsg.From = new MailAddress((string)SiteData["site email"] ?? "alerts.sender@mail.example");
                         oMsg.To.Add("support1@vendor.example");
                         oMsg.To.Add("support2@vendor.example");
                         oMsg.To.Add("support3@vendor.example");
@@ -357,6 +359,7 @@ namespace Library
             }
             catch
             {
+                if (objReader != null) objReader.Close();
                 return false;
             }
             // An empty file, or one with no key=value lines, counts as no site data, which sends
@@ -377,12 +380,13 @@ namespace Library
                 regKeyAppRoot.Close();
 
                 // The match is a case-insensitive substring test, so every service whose image
-                // path contains Filename is started or stopped. The result is always true.
+                // path contains Filename is started or stopped, unless it already is. The result is
+                // always true.
                 if (sPathToExe.ToLower().Contains(Filename.ToLower()))
                 {
-                    if (Start)
+                    if (Start && service.Status != ServiceControllerStatus.Running)
                         service.Start();
-                    else
+                    else if (!Start && service.Status != ServiceControllerStatus.Stopped)
                         service.Stop();
                 }
             }

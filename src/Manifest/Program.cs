@@ -44,7 +44,7 @@ namespace Manifest
 
         static void Main(string[] args)
         {
-            path = ChannelManagerHelper.getExecutablePath();
+            path = ChannelManagerHelper.getExecutablePath() + "\\";
             G = new ChannelManagerHelper("Manifest", "manifest.log", ChannelManagerHelper.getExecutablePath());
             ifblock = new Stack<Boolean>();
             uninstall = new Dictionary<string, string>();
@@ -209,7 +209,7 @@ namespace Manifest
                 if (File.Exists(".\\backup\\" + file))
                     File.Delete(".\\backup\\" + file);
                 File.Move(fp, ".\\backup\\" + file);
-                uninstall.Add(file, fp);
+                uninstall[file] = fp;
             }
             
             if (replace)
@@ -227,8 +227,18 @@ namespace Manifest
                     if (!File.Exists(path + storage) && !zips.Contains(storage.ToLower()))
                     {
                         WebClient webget = new WebClient();
-                        if (!web.EndsWith("/")) web += "/";
-                        webget.DownloadFile(web + storage, path + storage);
+                        try
+                        {
+                            if (!web.EndsWith("/")) web += "/";
+                            webget.DownloadFile(web + storage, path + storage);
+                        }
+                        catch (Exception e)
+                        {
+                            G.WriteLog("Error downloading file from web..." + e.Message);
+                            if (exists) File.Move(".\\backup\\" + file, fp);
+                            if (service) G.ServiceControl(file, true);
+                            return;
+                        }
                     }
                     zips.Add(storage.ToLower());
 
@@ -252,15 +262,15 @@ namespace Manifest
                         // source is on the web
                         G.WriteLog("Downloading " + storage);
                         WebClient webget = new WebClient();
-                        if (!web.EndsWith("/")) web += "/";
                         try
                         {
+                            if (!web.EndsWith("/")) web += "/";
                             webget.DownloadFile(web + storage, fp);
                         }
                         catch(Exception e)
                         {
                             G.WriteLog("Error downloading file from web..." + e.Message);
-                            return;
+                            if (exists) File.Move(".\\backup\\" + file, fp);
                         }
                     }
                     else

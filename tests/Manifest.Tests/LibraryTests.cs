@@ -31,6 +31,7 @@ namespace Manifest.Tests
             Assert.Equal("000002", helper.GetID(false));
             Assert.Equal("000002", helper.GetID(false));
             Assert.Contains("<fieldvalue>000002</fieldvalue>", File.ReadAllText(folder + "cm-config.xml"));
+            Assert.Equal("000003", new ChannelManagerHelper("Tests", "test.log", folder.TrimEnd(Path.DirectorySeparatorChar)).GetNextID());
             Assert.Equal("***", helper.getConfigValue("colour"));
             helper.setConfigValue("colour", "blue");
             Assert.Equal("blue", helper.getConfigValue("colour"));

@@ -51,10 +51,13 @@ namespace Manifest.Tests
             return list;
         }
 
-        string Run(string list, string web = "127.0.0.1:9", string registry = null)
+        string Run(string list, string web = "127.0.0.1:9", string registry = null, bool withSource = true, bool withPath = true)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Manifest.exe");
-            string args = "\"list=" + list + "\" \"source=" + lan + "\" web=" + web + " \"path=" + work + "\"";
+            if (!withPath) // Manifest.exe runs from work, which then is its folder for the log, settings and zips
+                foreach (string name in new[] { "Library.dll", "Manifest.exe" })
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name), exe = work + name);
+            string args = "\"list=" + list + "\"" + (withSource ? " \"source=" + lan + "\"" : "") + " web=" + web + (withPath ? " \"path=" + work + "\"" : "");
             bool mono = Type.GetType("Mono.Runtime") != null;
             ProcessStartInfo start = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + args : args)
             {
@@ -81,8 +84,11 @@ namespace Manifest.Tests
             File.WriteAllText(lan + "b.txt", "new b");
             File.WriteAllText(Path.Combine(target, "b.txt"), "kept!");
             File.WriteAllText(lan + "c.txt", "new c");
+            string other = Dir("other");
+            File.WriteAllText(Path.Combine(other, "a.txt"), "old");
 
-            string output = Run(List(Line("a.txt", "size=5"), Line("b.txt", "size=5"), Line("c.txt", "size=5")));
+            string output = Run(List(Line("a.txt", "size=5"), Line("b.txt", "size=5"), Line("c.txt", "size=5"),
+                "file=a.txt|folder=" + other + "|storage=a.txt|size=5"));
 
             Assert.Equal("new a", Target("a.txt"));
             Assert.Equal("old", File.ReadAllText(work + "backup/a.txt"));
@@ -90,6 +96,7 @@ namespace Manifest.Tests
             Assert.False(File.Exists(work + "backup/b.txt"));
             Assert.Contains("File not replaced", output);
             Assert.Equal("new c", Target("c.txt"));
+            Assert.Equal("new a", File.ReadAllText(Path.Combine(other, "a.txt")));
         }
 
         [Fact]
@@ -142,14 +149,17 @@ namespace Manifest.Tests
             using (WebServer web = new WebServer())
             {
                 web.Files["remote.zip"] = Zip("r1.txt", "r one", "r2.txt", "r two");
+                File.WriteAllText(Path.Combine(target, "kept.txt"), "old");
                 Run(List(
+                    Line("kept.txt", "size=9", "absent.zip"),
                     Line("one.txt", "size=3", "pack.zip"),
                     Line("two.txt", "size=3", "pack.zip"),
                     Line("r1.txt", "size=5", "remote.zip"),
-                    Line("r2.txt", "size=5", "remote.zip")), web.Address);
-                Assert.Equal(new[] { "remote.zip" }, web.Requests);
+                    Line("r2.txt", "size=5", "remote.zip")), web.Address, withPath: false);
+                Assert.Equal(new[] { "absent.zip", "remote.zip" }, web.Requests);
             }
 
+            Assert.Equal("old", Target("kept.txt"));
             Assert.Equal("one", Target("one.txt"));
             Assert.Equal("two", Target("two.txt"));
             Assert.Equal("r one", Target("r1.txt"));
@@ -160,17 +170,19 @@ namespace Manifest.Tests
         public void FileNotOnTheLanIsDownloadedToItsTargetAndA404IsLoggedWhileTheRunGoesOn()
         {
             File.WriteAllText(Path.Combine(target, "w.txt"), "old");
-            File.WriteAllText(lan + "after.txt", "after");
+            File.WriteAllText(Path.Combine(target, "gone.txt"), "old");
             string output;
             using (WebServer web = new WebServer())
             {
                 web.Files["w-v2.txt"] = Encoding.ASCII.GetBytes("from web");
-                output = Run(List(Line("w.txt", "size=8", "w-v2.txt"), Line("gone.txt", "size=1"), Line("after.txt", "size=5")), web.Address);
+                web.Files["after.txt"] = Encoding.ASCII.GetBytes("after");
+                output = Run(List(Line("w.txt", "size=8", "w-v2.txt"), Line("gone.txt", "size=1"), Line("after.txt", "size=5")), web.Address, withSource: false);
             }
 
             Assert.Equal("from web", Target("w.txt"));
             Assert.Equal("old", File.ReadAllText(work + "backup/w.txt"));
             Assert.Contains("Error downloading file from web...", output);
+            Assert.Equal("old", Target("gone.txt"));
             Assert.Equal("after", Target("after.txt"));
         }
 
@@ -179,26 +191,33 @@ namespace Manifest.Tests
         {
             string registry = Dir("registry");
             Service(registry, "appsvc", Path.Combine(target, "app.txt") + " --run");
+            Service(registry, "idlesvc", Path.Combine(target, "app.txt"), "<value name=\"Status\" type=\"int\">1</value>");
             Service(registry, "othersvc", "/opt/other/other.exe");
+            Service(registry, "websvc", Path.Combine(target, "web.txt"));
             File.WriteAllText(lan + "app.txt", "new app");
             File.WriteAllText(Path.Combine(target, "app.txt"), "old");
+            File.WriteAllText(Path.Combine(target, "web.txt"), "old");
 
-            string output = Run(List(Line("app.txt", "size=7") + "|service=true"), registry: registry);
+            string output = Run(List(Line("app.txt", "size=7") + "|service=true", Line("web.txt", "size=7") + "|service=true"), registry: registry);
 
             int stop = output.IndexOf("Service appsvc stopped");
             int starting = output.IndexOf("Starting Service");
             Assert.True(stop > output.IndexOf("File will be replaced") && starting > stop, output);
             Assert.True(output.IndexOf("Service appsvc started") > starting, output);
             Assert.DoesNotContain("othersvc", output);
+            Assert.DoesNotContain("idlesvc stopped", output);
+            Assert.True(output.IndexOf("Service idlesvc started") > starting, output);
             Assert.Equal("new app", Target("app.txt"));
+            Assert.True(output.IndexOf("Service websvc started") > output.IndexOf("Error downloading file from web..."), output);
+            Assert.Equal("old", Target("web.txt"));
         }
 
         // A service in Mono's file registry, the form that MONO_REGISTRY_PATH points at.
-        static void Service(string registry, string name, string imagePath)
+        static void Service(string registry, string name, string imagePath, string status = "")
         {
             string key = Directory.CreateDirectory(Path.Combine(registry, "LocalMachine/system/currentcontrolset/services/" + name)).FullName;
             File.WriteAllText(Path.Combine(key, "values.xml"),
-                "<values><value name=\"ImagePath\" type=\"string\">" + System.Security.SecurityElement.Escape(imagePath) + "</value></values>");
+                "<values><value name=\"ImagePath\" type=\"string\">" + System.Security.SecurityElement.Escape(imagePath) + "</value>" + status + "</values>");
         }
 
         static byte[] Zip(params string[] namesAndTexts)
