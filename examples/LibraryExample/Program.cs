@@ -11,28 +11,28 @@ namespace LibraryExample
     {
         static void Main(string[] args)
         {
-            ChannelManagerHelper G = new ChannelManagerHelper("LibraryExample", "example.log", args.Length > 0 ? args[0] : ".");
+            ChannelManagerHelper helper = new ChannelManagerHelper("LibraryExample", "example.log", args.Length > 0 ? args[0] : ".");
 
-            G.WriteLog("example started");
-            G.WriteLog("example alert", -1);
-            Console.WriteLine("LastError: " + G.getConfigValue("LastError"));
+            helper.WriteLog("example started");
+            helper.WriteLog("example alert", -1);
+            Console.WriteLine("LastError: " + helper.getConfigValue("LastError"));
 
-            G.setConfigValue("greeting", "hello");
-            Console.WriteLine("getConfigValue(greeting): " + G.getConfigValue("greeting"));
-            Console.WriteLine("getConfigValue(missing): " + G.getConfigValue("missing"));
-            Console.WriteLine("GetNextID(): " + G.GetNextID());
+            helper.setConfigValue("greeting", "hello");
+            Console.WriteLine("getConfigValue(greeting): " + helper.getConfigValue("greeting"));
+            Console.WriteLine("getConfigValue(missing): " + helper.getConfigValue("missing"));
+            Console.WriteLine("GetNextID(): " + helper.GetNextID());
 
-            Directory.CreateDirectory(G.filepath + @"interface");
-            G.writeInfile("OK", "example message");
-            foreach (string name in Directory.GetFiles(G.filepath + @"interface"))
+            Directory.CreateDirectory(helper.filepath + @"interface");
+            helper.writeInfile("OK", "example message");
+            foreach (string name in Directory.GetFiles(helper.filepath + @"interface"))
                 Console.WriteLine("writeInfile: " + Path.GetFileName(name) + " [" + File.ReadAllText(name).TrimEnd() + "]");
 
             Hashtable site = new Hashtable();
-            Console.WriteLine("getSiteData: " + G.getSiteData(site));
+            Console.WriteLine("getSiteData: " + helper.getSiteData(site));
             foreach (DictionaryEntry entry in site)
                 Console.WriteLine("  " + entry.Key + " = " + entry.Value);
 
-            Console.WriteLine("getVersion(): " + G.getVersion());
+            Console.WriteLine("getVersion(): " + helper.getVersion());
             Process prior = ChannelManagerHelper.PriorProcess();
             Console.WriteLine("PriorProcess(): " + (prior == null ? "none" : prior.Id.ToString()));
         }

@@ -11,7 +11,7 @@ namespace Manifest
 {
     class Program
     {
-        static ChannelManagerHelper G;
+        static ChannelManagerHelper helper;
 
         static string list;
         static string web;
@@ -45,7 +45,7 @@ namespace Manifest
         static void Main(string[] args)
         {
             path = ChannelManagerHelper.getExecutablePath() + "\\";
-            G = new ChannelManagerHelper("Manifest", "manifest.log", ChannelManagerHelper.getExecutablePath());
+            helper = new ChannelManagerHelper("Manifest", "manifest.log", ChannelManagerHelper.getExecutablePath());
             ifblock = new Stack<Boolean>();
             uninstall = new Dictionary<string, string>();
 
@@ -70,7 +70,7 @@ namespace Manifest
                         case "path":
                             path = parm[1];
                             if (!path.EndsWith("\\")) path += "\\";
-                            G.filepath = path;
+                            helper.filepath = path;
                             break;
                         default:
                             break;
@@ -87,12 +87,12 @@ namespace Manifest
             // Check Manifest File
             if (!File.Exists(list))
             {
-                G.WriteLog("list file [" + list + "] does not exist", -100);
+                helper.WriteLog("list file [" + list + "] does not exist", -100);
                 return;
             }
 
             // Process Manifest File
-            G.WriteLog("Opening manifest file " + list);
+            helper.WriteLog("Opening manifest file " + list);
             StreamReader sr = null;
             try
             {
@@ -100,7 +100,7 @@ namespace Manifest
             }
             catch (Exception e)
             {
-                G.WriteLog("Error opening manifest file " +e.Message, -101);
+                helper.WriteLog("Error opening manifest file " +e.Message, -101);
                 return;
             }
 
@@ -140,7 +140,7 @@ namespace Manifest
                     case "min-date":
                         if (parmdata.Length == 2)
                             if(!DateTime.TryParse(parmdata[1], out mindate))
-                                G.WriteLog("Cannot parse date " + parmdata[1], -4);
+                                helper.WriteLog("Cannot parse date " + parmdata[1], -4);
                         break;
                     case "folder":
                         if (parmdata.Length == 2)
@@ -153,7 +153,7 @@ namespace Manifest
                     case "size":
                         if (parmdata.Length == 2)
                             if (!long.TryParse(parmdata[1], out size))
-                                G.WriteLog("Cannot parse number " + parmdata[1], -5);
+                                helper.WriteLog("Cannot parse number " + parmdata[1], -5);
                         break;
                     case "service":
                         if (parmdata.Length == 2)
@@ -164,8 +164,8 @@ namespace Manifest
                         break;
                 }
             }
-            G.WriteLog("==========================================");
-            G.WriteLog("File to check ->" + file);
+            helper.WriteLog("==========================================");
+            helper.WriteLog("File to check ->" + file);
             
             bool replace = false;
             
@@ -177,21 +177,21 @@ namespace Manifest
                 exists = true;
                 if(version != "")
                 {
-                    G.WriteLog("store version: " + version + " current version: " + FileVersionInfo.GetVersionInfo(fp).FileVersion);
+                    helper.WriteLog("store version: " + version + " current version: " + FileVersionInfo.GetVersionInfo(fp).FileVersion);
                     if( FileVersionInfo.GetVersionInfo(fp).FileVersion != version)
                         replace = true;
                 }
                 else if(mindate != DateTime.Parse("1970-01-01"))
                 {
                     FileInfo fi = new FileInfo(fp);
-                    G.WriteLog("store date: " + mindate.ToShortDateString() + " current date: " + File.GetCreationTime(fp).ToShortDateString());
+                    helper.WriteLog("store date: " + mindate.ToShortDateString() + " current date: " + File.GetCreationTime(fp).ToShortDateString());
                     if (mindate > File.GetCreationTime(fp))
                         replace = true;
                 }
                 else if(size != 0)
                 {
                     FileInfo fi = new FileInfo(fp);
-                    G.WriteLog("Store size: " + size.ToString() + " Current size: " + fi.Length.ToString());
+                    helper.WriteLog("Store size: " + size.ToString() + " Current size: " + fi.Length.ToString());
                     if (fi.Length != size)
                         replace = true;
                 }
@@ -215,10 +215,10 @@ namespace Manifest
             if (replace)
             {
                 // stop service if required
-                G.WriteLog("File will be replaced/inserted");
+                helper.WriteLog("File will be replaced/inserted");
 
                 if(service)
-                    G.ServiceControl(file, false);
+                    helper.ServiceControl(file, false);
                 
                 // does the source file come from a zip
                 if (storage.ToLower().IndexOf(".zip") != -1)
@@ -234,9 +234,9 @@ namespace Manifest
                         }
                         catch (Exception e)
                         {
-                            G.WriteLog("Error downloading file from web..." + e.Message);
+                            helper.WriteLog("Error downloading file from web..." + e.Message);
                             if (exists) File.Move(".\\backup\\" + file, fp);
-                            if (service) G.ServiceControl(file, true);
+                            if (service) helper.ServiceControl(file, true);
                             return;
                         }
                     }
@@ -260,7 +260,7 @@ namespace Manifest
                     if (!File.Exists(source + storage))
                     {
                         // source is on the web
-                        G.WriteLog("Downloading " + storage);
+                        helper.WriteLog("Downloading " + storage);
                         WebClient webget = new WebClient();
                         try
                         {
@@ -269,7 +269,7 @@ namespace Manifest
                         }
                         catch(Exception e)
                         {
-                            G.WriteLog("Error downloading file from web..." + e.Message);
+                            helper.WriteLog("Error downloading file from web..." + e.Message);
                             if (exists) File.Move(".\\backup\\" + file, fp);
                         }
                     }
@@ -282,13 +282,13 @@ namespace Manifest
                 // restart service if required
                 if (service)
                 {
-                    G.WriteLog("Starting Service");
-                    G.ServiceControl(file, true);
+                    helper.WriteLog("Starting Service");
+                    helper.ServiceControl(file, true);
                 }
             }
             else
             {
-                G.WriteLog("File not replaced");
+                helper.WriteLog("File not replaced");
             }
         }
     }

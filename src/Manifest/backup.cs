@@ -14,7 +14,7 @@ namespace Manifest
 
         private static string legalDirectivechars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 
-        private static ChannelManagerHelper G;
+        private static ChannelManagerHelper helper;
 
         private static string list;
 
@@ -92,7 +92,7 @@ namespace Manifest
         static void Mainly(string[] args)
         {
             path = ChannelManagerHelper.getExecutablePath();
-            G = new ChannelManagerHelper("Manifest","manifest.log",ChannelManagerHelper.getExecutablePath());
+            helper = new ChannelManagerHelper("Manifest","manifest.log",ChannelManagerHelper.getExecutablePath());
             ifblock = new Stack<bool>();
             foreach(string s in args)
             {
@@ -110,13 +110,13 @@ namespace Manifest
                         // The log folder is given a trailing backslash so that file names can be
                         // appended to it.
                         case "path": path = commands[1]; if (!path.EndsWith("\\")) path += "\\";
-                                     G.filepath = path; break;
+                                     helper.filepath = path; break;
                     }
                 }
             }
             if (!File.Exists(list))
             {
-                G.WriteLog("list file [" + list + "] does not exist", -100);
+                helper.WriteLog("list file [" + list + "] does not exist", -100);
                 return;
             }
             StreamReader f = null;
@@ -126,7 +126,7 @@ namespace Manifest
             }
             catch(Exception e)
             {
-                G.WriteLog("Error opening manifest file " + e.Message, -101);
+                helper.WriteLog("Error opening manifest file " + e.Message, -101);
                 return;
             }
             string body = f.ReadToEnd();
@@ -164,11 +164,11 @@ namespace Manifest
                     case "version": if (cmd.Length == 2) version = cmd[1]; break;
                     case "file": if (cmd.Length == 2) file = cmd[1]; break;
                     case "min-date": if (cmd.Length == 2)
-                            if (!DateTime.TryParse(cmd[1], out mindate)) G.WriteLog("Cannot parse date " + cmd[1], -4);
+                            if (!DateTime.TryParse(cmd[1], out mindate)) helper.WriteLog("Cannot parse date " + cmd[1], -4);
                         break;
                     case "folder": if (cmd.Length == 2) folder = cmd[1]; break;
                     case "storage": if (cmd.Length == 2) storage = cmd[1]; break;
-                    case "size": if (cmd.Length == 2) if (!long.TryParse(cmd[1],out size)) G.WriteLog("Cannot parse number " + cmd[1], -5);break;
+                    case "size": if (cmd.Length == 2) if (!long.TryParse(cmd[1],out size)) helper.WriteLog("Cannot parse number " + cmd[1], -5);break;
                     case "service": if (cmd.Length == 2 && (cmd[1].ToLower() == "true" || cmd[1].ToLower() == "yes")) service = true; break;          
                 }
             }
@@ -184,19 +184,19 @@ namespace Manifest
             {
                 if (version != "")
                 {
-                    G.WriteLog("file version required: " + version + " File actual version " + FileVersionInfo.GetVersionInfo(from).FileVersion);
+                    helper.WriteLog("file version required: " + version + " File actual version " + FileVersionInfo.GetVersionInfo(from).FileVersion);
                     if (FileVersionInfo.GetVersionInfo(from).FileVersion != version) copyfile = true;
                 }
                 else if (mindate != DateTime.Parse("1970-01-01"))
                 {
-                    G.WriteLog("file datetime required: " + mindate.ToShortDateString() + " actual datetime: " + File.GetLastWriteTime(from).ToShortDateString());
+                    helper.WriteLog("file datetime required: " + mindate.ToShortDateString() + " actual datetime: " + File.GetLastWriteTime(from).ToShortDateString());
                     if ( mindate > File.GetLastWriteTime(from))
                         copyfile= true;
                 }
                 else if ( size != 0)
                 {
                     FileInfo fi = new FileInfo(from);
-                    G.WriteLog("File size required: " + size.ToString() + " actual size: " + fi.Length.ToString());
+                    helper.WriteLog("File size required: " + size.ToString() + " actual size: " + fi.Length.ToString());
                     if ( fi.Length != size)
                         copyfile = true;
                 }
@@ -244,7 +244,7 @@ namespace Manifest
             pos = data.IndexOf('(');
             if (pos == -1)
             {
-                G.WriteLog("Command " + command + " has no parameters ", -1);
+                helper.WriteLog("Command " + command + " has no parameters ", -1);
                 // With no '(' the command comes back as #UNKNOWN, so a directive without
                 // parameters does nothing.
                 return new Command();
@@ -260,7 +260,7 @@ namespace Manifest
                 // the rest of the list is treated as #EOF.
                 if (i == data.Length && nested != -1)
                 {
-                    G.WriteLog("Command " + command + " parameter is not completed properly ");
+                    helper.WriteLog("Command " + command + " parameter is not completed properly ");
                     return new Command("#EOF", "");
                 }
             }
@@ -281,7 +281,7 @@ namespace Manifest
                 // Each section starts a new uninstall map.
                 case Directives.Section: section = command.parameters; uninstall = new Dictionary<string, string>(); break;
                 case Directives.Endif: if (ifblock.Count == 0)
-                        G.WriteLog("Error #ENDIF without matching #IF", -3);
+                        helper.WriteLog("Error #ENDIF without matching #IF", -3);
                     else
                     {
                         ifblock.Pop();
