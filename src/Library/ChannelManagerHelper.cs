@@ -305,12 +305,12 @@ namespace Library
             // The spaces in the custom format are literal, so a length of 7 gives "007" plus seven
             // spaces. Lengths above 999 print more digits and shift the later columns.
             strMsg += Message.Length.ToString("000       ");
-            string ppp = " ";
+            string filler = " ";
             // One space plus 39 more gives a 40-space filler block.
             for (int L = 0; L < 39; L++)
-                ppp += " ";
-            ppp.PadRight(40, ' ');
-            strMsg += ppp;
+                filler += " ";
+            filler.PadRight(40, ' ');
+            strMsg += filler;
 
             // Short messages are padded to 200 characters. Longer ones are kept whole.
             strMsg += Message.PadRight(200, ' ');
@@ -351,9 +351,9 @@ namespace Library
                     string sLine = objReader.ReadLine();
                     // Only the first two '=' parts are used: "a=b=c" stores "b". A repeated key
                     // makes Hashtable.Add throw, so the method returns false.
-                    string[] logArray = sLine.Split('=');
-                    if (logArray.Length > 1)
-                        sitedata.Add(logArray[0].Trim(), logArray[1].Trim());
+                    string[] keyValue = sLine.Split('=');
+                    if (keyValue.Length > 1)
+                        sitedata.Add(keyValue[0].Trim(), keyValue[1].Trim());
                 }
                 objReader.Close();
             }
