@@ -309,7 +309,6 @@ namespace Library
             // One space plus 39 more gives a 40-space filler block.
             for (int L = 0; L < 39; L++)
                 filler += " ";
-            filler.PadRight(40, ' ');
             strMsg += filler;
 
             // Short messages are padded to 200 characters. Longer ones are kept whole.

@@ -183,7 +183,6 @@ namespace Manifest
                 }
                 else if(mindate != DateTime.Parse("1970-01-01"))
                 {
-                    FileInfo fi = new FileInfo(fp);
                     helper.WriteLog("store date: " + mindate.ToShortDateString() + " current date: " + File.GetCreationTime(fp).ToShortDateString());
                     if (mindate > File.GetCreationTime(fp))
                         replace = true;
@@ -275,7 +274,6 @@ namespace Manifest
                     }
                     else
                     {
-                        FileInfo fi = new FileInfo(source + storage);
                         File.Copy(source + storage, fp, true);
                     }
                 }

@@ -240,7 +240,6 @@ namespace Manifest
             // Only the directive name is cut from data. The parameter text stays in it and is
             // searched again for the next '#'.
             data = data.Substring(i);
-            pos = i;
             pos = data.IndexOf('(');
             if (pos == -1)
             {
